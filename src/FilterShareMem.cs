@@ -149,7 +149,7 @@ namespace ASCOM.IXLATEC
                         Marshal.Copy(m_pwData, m_tmpShareData, 0, 6);
                         m_tmpShareData[3] = 1;
                         m_tmpShareData[4] = -1;
-                        Marshal.Copy(m_tmpShareData, 0, m_pwData, 6);
+                        Marshal.Copy(m_tmpShareData, 0, m_pwData, 5);
                     }
                 }
             }
@@ -178,30 +178,36 @@ namespace ASCOM.IXLATEC
                     MessageBox.Show("Camera not connected, cannot control Filter Wheel.");
                     return;
                 }
-                // All six ints are written back in one copy, overwriting [4] and [5] with whatever
-                // was last read.
+                // Only [0] to [3] are written back, so the camera's [4] and [5] stay as it
+                // wrote them.
                 m_tmpShareData[0] = 1;
                 m_tmpShareData[1] = posi;
                 m_tmpShareData[2] = 1;
                 m_tmpShareData[3] = 1;
-                Marshal.Copy(m_tmpShareData, 0, m_pwData, 6);
+                Marshal.Copy(m_tmpShareData, 0, m_pwData, 4);
 
             }
             else
             {
-                // When not mapped, it tries to map first; on success it writes from the local
-                // buffer without rereading shared memory.
+                // When not mapped, it tries to map first; on success it checks and writes the
+                // block as init_filter just read it.
                 init_filter();
                 if (m_IsCamConnected)
                 {
                     if (m_bInit)
                     {
 
+                        if (m_tmpShareData[2] == 0)
+                        {
+                            close_filter();
+                            MessageBox.Show("Camera not connected, cannot control Filter Wheel.");
+                            return;
+                        }
                         m_tmpShareData[0] = 1;
                         m_tmpShareData[1] = posi;
                         m_tmpShareData[2] = 1;
                         m_tmpShareData[3] = 1;
-                        Marshal.Copy(m_tmpShareData, 0, m_pwData, 6);
+                        Marshal.Copy(m_tmpShareData, 0, m_pwData, 4);
                     }
                 }
                 else
@@ -269,7 +275,7 @@ namespace ASCOM.IXLATEC
                 if (m_tmpShareData[2] == 1)
                 {
                     m_tmpShareData[3] = 0;
-                    Marshal.Copy(m_tmpShareData, 0, m_pwData, 6);
+                    Marshal.Copy(m_tmpShareData, 0, m_pwData, 4);
                 }
                 m_IsCamConnected = false;
                 // m_bInit is cleared before unmapping so a later call cannot reuse m_pwData after

@@ -55,7 +55,6 @@ namespace ASCOM.IXLATEC
             // Loads slot count, names and offsets into the shared common fields before any client
             // reads Names or FocusOffsets.
             ReadProfile();
-            common.connectedState = false;
             Log.LogMessage("FilterWheel", "Completed initialisation");
         }
 
@@ -125,6 +124,7 @@ namespace ASCOM.IXLATEC
         {
             if (cfwStatusTimer != null)
             {
+                Connected = false;
                 cfwStatusTimer.Dispose();
             }
 
@@ -517,6 +517,8 @@ namespace ASCOM.IXLATEC
             startTime = System.Environment.TickCount;
             endTime = 0;
             runTime = 0;
+            if (cfwStatusTimer == null)
+                create_cfwStatusTimer();
             cfwStatusTimer.Start();
         }
 
@@ -525,7 +527,8 @@ namespace ASCOM.IXLATEC
         /// </summary>
         private void stop_cfwStatusTimer()
         {
-            cfwStatusTimer.Stop();
+            if (cfwStatusTimer != null)
+                cfwStatusTimer.Stop();
 
         }
         #endregion

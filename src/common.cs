@@ -7,7 +7,11 @@ namespace ASCOM.IXLATEC
     {
         #region Connection and move state
 
-        internal static bool connectedState;
+        /// <summary>
+        /// Shared by every driver instance and changed only by Connected, so a new instance leaves
+        /// another's connection alone.
+        /// </summary>
+        internal static bool connectedState = false;
 
         /// <summary>
         /// How long a move may take before its target is taken as reached, in ms.

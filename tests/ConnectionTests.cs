@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Camera;
 using Xunit;
 
@@ -8,7 +10,7 @@ namespace ASCOM.IXLATEC.Tests
 {
     /// <summary>
     /// Connect, move, disconnect and the refused commands, with the camera's side played by the
-    /// Camera stand-in: jobs 4, 5, 7 and 9.
+    /// Camera stand-in: jobs 4, 5, 6, 7 and 9.
     /// </summary>
     public class ConnectionTests : IDisposable
     {
@@ -49,6 +51,8 @@ namespace ASCOM.IXLATEC.Tests
             driver.Connected = true;
             Assert.Equal(28000, common.cfwWaitTime);
             Assert.Equal(-1, driver.Position);
+            new FilterWheel();
+            Assert.True(driver.Connected);
             Assert.Equal(0, SettledPosition());
         }
 
@@ -77,6 +81,31 @@ namespace ASCOM.IXLATEC.Tests
             driver.Position = 2;
             Assert.Equal(-1, driver.Position);
             Assert.Equal(2, SettledPosition());
+        }
+
+        [Fact]
+        public void CameraGoneDropsEveryMoveWithAMessage()
+        {
+            camera = new CameraStandIn(true);
+            driver.Connected = true;
+            SettledPosition();
+            camera[2] = 0;
+            int messages = 0;
+            EventHandler dismiss = (sender, e) =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible);
+                if (box != null)
+                {
+                    messages++;
+                    box.Close();
+                }
+            };
+            Application.Idle += dismiss;
+            driver.Position = 1;
+            driver.Position = 2;
+            Application.Idle -= dismiss;
+            Assert.Equal(2, messages);
+            Assert.Equal(0, camera[2]);
         }
 
         [Fact]
