@@ -14,7 +14,7 @@ namespace ASCOM.IXLATEC
         private const int FILE_MAP_COPY = 0x0001;
         private const int FILE_MAP_WRITE = 0x0002;
         private const int FILE_MAP_READ = 0x0004;
-        private const int FILE_MAP_ALL_ACCESS = 0x0002 | 0x0004;
+        private const int FILE_MAP_ALL_ACCESS = FILE_MAP_WRITE | FILE_MAP_READ;
 
         private const int PAGE_READONLY = 0x02;
         private const int PAGE_READWRITE = 0x04;
@@ -92,7 +92,7 @@ namespace ASCOM.IXLATEC
         private bool m_bInit = false;
         private bool m_IsCamConnected = false;
 
-        private int[] m_tmpShareData = new int[6];
+        private int[] m_tmpShareData = new int[SHAR_DATA_LENGTH];
 
         public FilterShareMem()
         {
@@ -128,7 +128,7 @@ namespace ASCOM.IXLATEC
                     }
 
                     // Maps the first 1024 bytes, which is more than the 24-byte block needs.
-                    m_pwData = MapViewOfFile(m_hSharedMemoryFile, (uint)FILE_MAP_WRITE, 0, 0, (uint)m_MemSize);
+                    m_pwData = MapViewOfFile(m_hSharedMemoryFile, FILE_MAP_WRITE, 0, 0, (uint)m_MemSize);
                     if (m_pwData == IntPtr.Zero)
                     {
                         m_bInit = false;
@@ -146,7 +146,7 @@ namespace ASCOM.IXLATEC
 
                         // Read-modify-write keeps the camera's fields intact; only [3] = 1 and [4]
                         // = -1 are set here, so no stale position is taken as the current one.
-                        Marshal.Copy(m_pwData, m_tmpShareData, 0, 6);
+                        Marshal.Copy(m_pwData, m_tmpShareData, 0, SHAR_DATA_LENGTH);
                         m_tmpShareData[3] = 1;
                         m_tmpShareData[4] = -1;
                         Marshal.Copy(m_tmpShareData, 0, m_pwData, 5);
@@ -169,7 +169,7 @@ namespace ASCOM.IXLATEC
 
             if (m_bInit)
             {
-                Marshal.Copy(m_pwData, m_tmpShareData, 0, 6);
+                Marshal.Copy(m_pwData, m_tmpShareData, 0, SHAR_DATA_LENGTH);
                 // [2] = 0 means the camera side reports it is disconnected; the link is closed and
                 // the move dropped with no error sent to the caller.
                 if(m_tmpShareData[2]==0)
@@ -225,15 +225,11 @@ namespace ASCOM.IXLATEC
         {
             if (m_bInit)
             {
-                Marshal.Copy(m_pwData, m_tmpShareData, 0, 6);
-                int curState;
-
+                Marshal.Copy(m_pwData, m_tmpShareData, 0, SHAR_DATA_LENGTH);
 
                 // Slot [4] holds the position the camera side reports; it stays -1 until the
                 // camera writes it.
-                curState = m_tmpShareData[4];
-
-                return curState;
+                return m_tmpShareData[4];
             }
             else
             {
@@ -250,10 +246,8 @@ namespace ASCOM.IXLATEC
         {
             if (m_bInit)
             {
-                Marshal.Copy(m_pwData, m_tmpShareData, 0, 6);
-                int canQuery;
-                canQuery = m_tmpShareData[5];
-                return canQuery;
+                Marshal.Copy(m_pwData, m_tmpShareData, 0, SHAR_DATA_LENGTH);
+                return m_tmpShareData[5];
             }
             else
             {
@@ -269,7 +263,7 @@ namespace ASCOM.IXLATEC
         {
             if (m_bInit)
             {
-                Marshal.Copy(m_pwData, m_tmpShareData, 0, 6);
+                Marshal.Copy(m_pwData, m_tmpShareData, 0, SHAR_DATA_LENGTH);
                 // Only clears the link flag while the camera side still reports connected, leaving
                 // the camera's state untouched otherwise.
                 if (m_tmpShareData[2] == 1)
