@@ -287,10 +287,9 @@ namespace ASCOM.IXLATEC
             {
                 if (this.IsConnected)
                 {
-                    short curPos;
                     // Returns -1 while a move is in progress, which is how clients learn the wheel
                     // is still turning.
-                    curPos = common.curPosition;
+                    short curPos = common.curPosition;
                     Log.LogMessage("Position Get", curPos.ToString());
                     return curPos;
                 }
