@@ -10,7 +10,7 @@ namespace ASCOM.IXLATEC.Tests
 {
     /// <summary>
     /// Connect, move, disconnect and the refused commands, with the camera's side played by the
-    /// Camera stand-in: jobs 4, 5, 6, 7 and 9.
+    /// Camera stand-in.
     /// </summary>
     public class ConnectionTests : IDisposable
     {

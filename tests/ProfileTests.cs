@@ -11,7 +11,7 @@ using Xunit;
 namespace ASCOM.IXLATEC.Tests
 {
     /// <summary>
-    /// Registration, settings, setup dialog, identity and trace: jobs 1, 2, 3, 8 and 10.
+    /// Registration, settings, setup dialog, identity and trace.
     /// </summary>
     public class ProfileTests
     {
